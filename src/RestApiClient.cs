@@ -98,7 +98,11 @@ namespace LicensingAPI.Client
 
 
 
-        public RestApiClient()
+        public RestApiClient() : this(DefaultServiceUri)
+        {
+        }
+
+        public RestApiClient(Uri serviceUri)
         {
             var httpClientHandler = new HttpClientHandler()
             {
@@ -106,7 +110,7 @@ namespace LicensingAPI.Client
             };
 
             this.httpClient = new HttpClient(httpClientHandler);
-            this.httpClient.BaseAddress = DefaultServiceUri;
+            this.httpClient.BaseAddress = serviceUri;
         }
 
         private HttpContent GenerateContent(object model, XmlSerializer serializer)

@@ -1,0 +1,6 @@
+namespace LicensingAPI.Models
+{
+    public class LicenseRequestResponseModel
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace LicensingService.Models
+{
+    public class SupportRequest
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace LicensingService.Models
+{
+    public class SupportResponse
+    {
+        public int TicketId { get; set; }
+    }
+}
