@@ -12,6 +12,15 @@ namespace LicensingAPI.Client.Tests
 {
     public class RuleTests
     {
+        public static readonly TheoryData<HttpStatusCode, ServiceError?> ErrorStatuses = new TheoryData<HttpStatusCode, ServiceError?>
+        {
+            { HttpStatusCode.NotFound, ServiceError.LicenceUnknown },
+            { HttpStatusCode.Conflict, ServiceError.LicenceAmbiguous },
+            { HttpStatusCode.PaymentRequired, ServiceError.LicencePaidOrderNotFound },
+            { HttpStatusCode.InternalServerError, ServiceError.InternalServerError },
+            { HttpStatusCode.BadRequest, null }
+        };
+
         private static RestApiClient ClientAnswered(HttpStatusCode status, string body = "")
         {
             return new RestApiClient(Responder.Answer((int)status, body));
@@ -28,11 +37,7 @@ namespace LicensingAPI.Client.Tests
         }
 
         [Theory]
-        [InlineData(HttpStatusCode.NotFound, ServiceError.LicenceUnknown)]
-        [InlineData(HttpStatusCode.Conflict, ServiceError.LicenceAmbiguous)]
-        [InlineData(HttpStatusCode.PaymentRequired, ServiceError.LicencePaidOrderNotFound)]
-        [InlineData(HttpStatusCode.InternalServerError, ServiceError.InternalServerError)]
-        [InlineData(HttpStatusCode.BadRequest, null)]
+        [MemberData(nameof(ErrorStatuses))]
         public async Task PackageUpdateErrorStatusBecomesServiceError(HttpStatusCode status, ServiceError? error)
         {
             var client = ClientAnswered(status);
@@ -41,11 +46,7 @@ namespace LicensingAPI.Client.Tests
         }
 
         [Theory]
-        [InlineData(HttpStatusCode.NotFound, ServiceError.LicenceUnknown)]
-        [InlineData(HttpStatusCode.Conflict, ServiceError.LicenceAmbiguous)]
-        [InlineData(HttpStatusCode.PaymentRequired, ServiceError.LicencePaidOrderNotFound)]
-        [InlineData(HttpStatusCode.InternalServerError, ServiceError.InternalServerError)]
-        [InlineData(HttpStatusCode.BadRequest, null)]
+        [MemberData(nameof(ErrorStatuses))]
         public async Task DeactivationErrorStatusBecomesServiceError(HttpStatusCode status, ServiceError? error)
         {
             var client = ClientAnswered(status);
