@@ -148,6 +148,12 @@ namespace LicensingAPI.Client
                     return;
                 }
 
+                if (t.IsCanceled)
+                {
+                    resultCompletionSource.SetCanceled();
+                    return;
+                }
+
                 if (t.Result.IsSuccessStatusCode)
                 {
                     resultCompletionSource.SetResult(true);

@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
@@ -52,6 +53,19 @@ namespace LicensingAPI.Client.Tests
             var client = ClientAnswered(status);
             var e = await Record.ExceptionAsync(() => client.SubmitDeactivatedLicense(new LicenseDeactivationModel()));
             AssertServiceError(e, status, error);
+        }
+
+        [Fact]
+        public async Task DeactivationEndsCancelledWhenItsRequestIsCancelled()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var client = new RestApiClient(new Uri($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/"));
+            var deactivation = client.SubmitDeactivatedLicense(new LicenseDeactivationModel());
+            client.Dispose();
+            Assert.Same(deactivation, await Task.WhenAny(deactivation, Task.Delay(10000)));
+            Assert.True(deactivation.IsCanceled);
+            silent.Stop();
         }
 
         [Fact]
