@@ -19,7 +19,7 @@ namespace LicensingAPI.Client
         private static readonly Uri DefaultServiceUri = new Uri("https://update.licensing.example/");
         private static readonly XmlSerializer _licenseRequestModelSerializer = new XmlSerializer(typeof(LicenseRequestModel));
         private static readonly XmlSerializer _licenseRequestResponseSerializer = new XmlSerializer(typeof(LicenseRequestResponseModel));
-        private static readonly XmlSerializer _packageUpdateModelSerializer = new XmlSerializer(typeof(Models.PackageUpdateModel));
+        private static readonly XmlSerializer _packageUpdateModelSerializer = new XmlSerializer(typeof(PackageUpdateModel));
         private static readonly XmlSerializer _packageUpdateResponseSerializer = new XmlSerializer(typeof(PackageUpdateResponseModel));
         private static readonly XmlSerializer _licenseDeactivationModelSerializer = new XmlSerializer(typeof(LicenseDeactivationModel));
         private static readonly XmlSerializer _supportRequestSerializer = new XmlSerializer(typeof(SupportRequest));
