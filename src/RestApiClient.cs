@@ -138,7 +138,6 @@ namespace LicensingAPI.Client
         public Task SubmitDeactivatedLicense(LicenseDeactivationModel licenseDeactivationModel)
         {
             TaskCompletionSource<bool> resultCompletionSource = new TaskCompletionSource<bool>();
-            Task<bool> resultTask = resultCompletionSource.Task;
 
             this.httpClient.PutAsync("license/deactivation", ToXmlHttpContent(licenseDeactivationModel)).ContinueWith(t =>
             {
@@ -180,13 +179,12 @@ namespace LicensingAPI.Client
                         break;
                 }
             });
-            return resultTask;
+            return resultCompletionSource.Task;
         }
 
         public Task<int> SendSupportRequestAsync(SupportRequest supportRequest, CancellationToken cancelToken)
         {
             TaskCompletionSource<int> resultCompletionSource = new TaskCompletionSource<int>();
-            Task<int> resultTask = resultCompletionSource.Task;
 
             this.httpClient.PostAsync("support/create", ToXmlHttpContent(supportRequest), cancelToken).ContinueWith(t =>
             {
@@ -225,7 +223,7 @@ namespace LicensingAPI.Client
                 }
             });
 
-            return resultTask;
+            return resultCompletionSource.Task;
         }
 
         #region IDisposable
